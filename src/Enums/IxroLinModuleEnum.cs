@@ -13,6 +13,7 @@ namespace RCM_WinSvc.Enums
         Scheduler,
         Pulsar,
         RCMWinSvc,
-        DataManagerAPI
+        DataManagerAPI,
+        ServiceBoard
     }
 }

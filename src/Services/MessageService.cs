@@ -1,4 +1,5 @@
 using RCM_WinSvc.Databases;
+using RCM_WinSvc.Enums;
 using RCM_WinSvc.Helper;
 using RCM_WinSvc.Loggers;
 using RCM_WinSvc.ViewModels;
@@ -47,7 +48,7 @@ namespace RCM_WinSvc.Services
                 // Channel details, content and server name go into the query string without URL
                 // encoding. Characters such as '&', '#' or spaces in them change the request that
                 // is sent.
-                string SendMessageURL = SystemSettingsService.GetCentralServerUrl() + "api/action/sendMessage?MessageType=" + ((int)MessageType.Pflline).ToString() + "&ChannelDetails=" + ChannelContentString + "&Message=" + Content + "&ServerName=" + ServerName;
+                string SendMessageURL = SystemSettingsService.GetCentralServerUrl() + "api/action/sendMessage?MessageType=" + ((int)MessageTypeEnum.OfflineMessage).ToString() + "&ChannelDetails=" + ChannelContentString + "&Message=" + Content + "&ServerName=" + ServerName;
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "SendMessageURL = " + SendMessageURL, Priority.normal);
                 string Result = WebClientService.WebClientPostAPICall(SendMessageURL,"");
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Send Message Response = " + Result, Priority.normal);
@@ -83,7 +84,7 @@ namespace RCM_WinSvc.Services
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 var bot = new TelegramBotClient(botToken);
-                await bot.SendTextMessageAsync(chatId: ChatId, text: Content);
+                await bot.SendMessage(chatId: ChatId, text: Content);
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", Priority.unimportant);
             }
             catch (Exception ex)

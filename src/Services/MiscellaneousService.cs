@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using RCM_WinSvc.Databases;
+using RCM_WinSvc.Enums;
 using RCM_WinSvc.Helper;
 using RCM_WinSvc.Loggers;
 using RCM_WinSvc.ViewModels;
@@ -31,7 +32,7 @@ namespace RCM_WinSvc.Services
             {
                 switch (Type)
                 {
-                    case (int)MiscType.MU_LastBackOnlineDateTime:
+                    case (int)MiscEnum.MULastBackOnline:
                         result = "D61B7225-6CAD-4D66-94F9-A05AAACAACF6";
                         break;
                 }
@@ -73,10 +74,10 @@ namespace RCM_WinSvc.Services
             ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", Priority.normal);
             // An empty string from GetMiscGuid makes this constructor throw. That happens outside
             // the try block, so the exception reaches the caller.
-            Guid Guid = new Guid(GetMiscGuid((int)MiscType.MU_LastBackOnlineDateTime));
+            Guid Guid = new Guid(GetMiscGuid((int)MiscEnum.MULastBackOnline));
             ServiceLogger.WriteToFile(ServiceName, MethodName, "Guid = " + Guid.ToString(), Priority.normal);
             string SetttingName = "ModuleUpdateLastBackOnline";
-            string ModuleUpdaterGuid = Utility.GetIxroLinModuleGUID((int)IxroLinModuleType.ModuleUpdater);
+            string ModuleUpdaterGuid = Utility.GetIxroLinModuleGUID((int)IxroLinModuleEnum.ModuleUpdater);
             ServiceLogger.WriteToFile(ServiceName, MethodName, "MU Guid = " + ModuleUpdaterGuid, Priority.normal);
             List<ModuleUpdaterLastBackOnlineVM> List = new List<ModuleUpdaterLastBackOnlineVM>();
             try
@@ -172,7 +173,7 @@ namespace RCM_WinSvc.Services
             {
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", Priority.normal);
                 List<ServiceMonitorList> serviceMonitorLists = new List<ServiceMonitorList>();
-                string SBModuleGUID = Utility.GetIxroLinModuleGUID((int)IxroLinModuleType.ServiceBoard);
+                string SBModuleGUID = Utility.GetIxroLinModuleGUID((int)IxroLinModuleEnum.ServiceBoard);
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "SBModuleGUID = " + SBModuleGUID, Priority.normal);
                 using (IxroLinModuleEntities _ixroLinModuleEntities = new IxroLinModuleEntities())
                 {

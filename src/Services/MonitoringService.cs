@@ -561,7 +561,7 @@ namespace RCM_WinSvc.Services
                         if (string.IsNullOrEmpty(ServiceMonitorId) || serviceMonitor == null)
                         {
                             //Register to LocalConfig
-                            bool UpdateRCMConfigStatus = Utility.UpdateIxroLinModuleConfig("SLSMID", trueServiceId.ToString().ToUpper());
+                            bool UpdateRCMConfigStatus = Utility.UpdateIxroLinModuleConfig("ServerListenerServiceMonitorId", trueServiceId.ToString().ToUpper());
                             ServiceLogger.WriteToFile(ServiceName, MethodName, "UpdateRCMConfigStatus = " + UpdateRCMConfigStatus.ToString(), LogType.Info);
                         }
                     }
