@@ -21,7 +21,7 @@ namespace RCM_WinSvc
         public static void Main(string[] args)
         {
             ServiceLogger.WriteToFile(ServiceName, "Main", "Start", LogType.Info);
-            string ModuleGUID = IdentificationService.GetModuleGUID().GUID.ToString();
+            string ModuleGUID = Utility.ThisServerModuleGUID();
             MonitoringService.RegisterServerListener();
 
             Schedule("SendRCMHeartBeatToLocal", ModuleGUID, 60000, interval => HeartBeatService.SendRCMHeartBeatToLocal(ModuleGUID));
@@ -43,8 +43,9 @@ namespace RCM_WinSvc
             Schedule("CallSyncRCMAPI", ModuleGUID, 300000, interval => MiscellaneousService.CallSyncRCMAPI(ModuleGUID));
 
             ManualResetEventSlim stop = new ManualResetEventSlim();
-            using (PosixSignalRegistration sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stop.Set(); }))
-            using (PosixSignalRegistration sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.Set(); }))
+            Action<PosixSignalContext> stopOnSignal = context => { context.Cancel = true; stop.Set(); };
+            using (PosixSignalRegistration sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, stopOnSignal))
+            using (PosixSignalRegistration sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, stopOnSignal))
             {
                 Console.WriteLine($@"RCM_WinSvc running for ModuleGUID {ModuleGUID}; Ctrl+C to stop.");
                 stop.Wait();
