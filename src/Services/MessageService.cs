@@ -45,10 +45,7 @@ namespace RCM_WinSvc.Services
                     ChannelContentString = SystemSettingsService.GetDefaultSendMessageChannelDetails();
                 }
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "ChannelContentString = " + ChannelContentString, Priority.normal);
-                // Channel details, content and server name go into the query string without URL
-                // encoding. Characters such as '&', '#' or spaces in them change the request that
-                // is sent.
-                string SendMessageURL = SystemSettingsService.GetCentralServerUrl() + "api/action/sendMessage?MessageType=" + ((int)MessageTypeEnum.OfflineMessage).ToString() + "&ChannelDetails=" + ChannelContentString + "&Message=" + Content + "&ServerName=" + ServerName;
+                string SendMessageURL = SystemSettingsService.GetCentralServerUrl() + "api/action/sendMessage?MessageType=" + ((int)MessageTypeEnum.OfflineMessage).ToString() + "&ChannelDetails=" + Uri.EscapeDataString(ChannelContentString) + "&Message=" + Uri.EscapeDataString(Content) + "&ServerName=" + Uri.EscapeDataString(ServerName);
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "SendMessageURL = " + SendMessageURL, Priority.normal);
                 string Result = WebClientService.WebClientPostAPICall(SendMessageURL,"");
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Send Message Response = " + Result, Priority.normal);

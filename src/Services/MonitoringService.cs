@@ -887,18 +887,6 @@ namespace RCM_WinSvc.Services
                 // template serves many services.
                 JsonPathSyntax = JsonPathSyntax.Replace("#ServiceName#", serviceName);
 
-                JObject data = JObject.Parse(x);
-
-                string s = (data.SelectToken(JsonPathSyntax) ?? "").ToString();
-
-                bool o = s == expectedResponse;
-
-                JObject data1 = JObject.Parse(z);
-
-                string s1 = (data1.SelectToken(JsonPathSyntax) ?? "").ToString();
-
-                bool o1 = s1 == expectedResponse;
-
                 try
                 {
                     // An object-rooted payload is tried first. If it fails to parse as an object,

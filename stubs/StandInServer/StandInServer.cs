@@ -145,9 +145,11 @@ public class StandInServer
 
     void Record(HttpListenerRequest request, string body)
     {
+        // The query is written as the parameters the server reads from it, decoded.
+        string query = string.Join("&", request.QueryString.AllKeys.Select(k => $"{k}={request.QueryString[k]}"));
         lock (CallsLock)
         {
-            File.AppendAllText(Path.Combine(DataFolder, "calls.log"), $"{DateTime.UtcNow:O} {request.HttpMethod} {Uri.UnescapeDataString(request.Url.PathAndQuery)} {body}{Environment.NewLine}");
+            File.AppendAllText(Path.Combine(DataFolder, "calls.log"), $"{DateTime.UtcNow:O} {request.HttpMethod} {request.Url.AbsolutePath}{(query == "" ? "" : "?" + query)} {body}{Environment.NewLine}");
         }
     }
 }

@@ -18,10 +18,10 @@ namespace RCM_WinSvc.Tests
         {
             using (TestEnvironment env = new TestEnvironment())
             {
-                List<string> result = MessageService.ProcessSendPfflineMessage(true, "ignored", "Worker down", "Test");
+                List<string> result = MessageService.ProcessSendPfflineMessage(true, "ignored", "Pumps 2 & 3 are offline", "Plant #1");
 
                 Assert.Equal(new List<string> { "true" }, result);
-                Assert.Single(env.Calls("POST /api/action/sendMessage?MessageType=0&ChannelDetails=default-channel&Message=Worker down&ServerName=Test"));
+                Assert.Single(env.Calls("POST /api/action/sendMessage?MessageType=0&ChannelDetails=default-channel&Message=Pumps 2 & 3 are offline&ServerName=Plant #1"));
             }
         }
 

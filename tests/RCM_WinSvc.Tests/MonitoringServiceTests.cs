@@ -54,6 +54,8 @@ namespace RCM_WinSvc.Tests
 
             Assert.True(MonitoringService.EvaluateModuleStatus(path, payload, "LHB-Flink", "RUNNING"));
             Assert.False(MonitoringService.EvaluateModuleStatus(path, payload, "LHB-Flink", "FAILED"));
+            Assert.True(MonitoringService.EvaluateModuleStatus(path, "{ 'jobs': [ { 'name': 'LOG-Flink', 'state': 'RUNNING' } ] }", "LOG-Flink", "RUNNING"));
+            Assert.False(MonitoringService.EvaluateModuleStatus(path, "{ 'jobs': [ { 'name': 'LOG-Flink', 'state': 'FAILED' } ] }", "LOG-Flink", "RUNNING"));
             Assert.True(MonitoringService.EvaluateModuleStatus("$[?(@.name == '#ServiceName#')].state", "[ { 'name': 'LHB-Flink', 'state': 'RUNNING' } ]", "LHB-Flink", "RUNNING"));
             Assert.False(MonitoringService.EvaluateModuleStatus("$[?(@.name == '#ServiceName#')].state", "[ { 'name': 'Other', 'state': 'RUNNING' } ]", "LHB-Flink", "RUNNING"));
             Assert.False(MonitoringService.EvaluateModuleStatus(path, null, "LHB-Flink", "RUNNING"));
