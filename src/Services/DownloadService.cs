@@ -56,10 +56,8 @@ namespace RCM_WinSvc.Services
                             {
                                 ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleVersionList count not equal to 0", 3);
                                 // Reads the second underscore-separated part of the first zip
-                                // name. A name with no underscore throws here, which the outer
-                                // catch logs, and that ends the whole run, so the remaining apps
-                                // are skipped.
-                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"App Name = {CentralModuleVersionList[0].ZipFileName.Split('_')[1]}", 3);
+                                // name. A name with no underscore logs an empty app name.
+                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"App Name = {CentralModuleVersionList[0].ZipFileName.Split('_').ElementAtOrDefault(1)}", 3);
                                 CentralModuleVersionList.ForEach(f =>
                                 {
                                     // The same relative path is used both under the local module
@@ -286,9 +284,9 @@ namespace RCM_WinSvc.Services
                 }
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", 1);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), 0);
             }
         }
         /// <summary>

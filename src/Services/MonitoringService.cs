@@ -151,6 +151,7 @@ namespace RCM_WinSvc.Services
                             catch (Exception ex)
                             {
                                 ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), LogType.Warning);
+                                retryCount++;
                             }
                         }
                         while (retryCount < 5 && !updated);
@@ -498,6 +499,7 @@ namespace RCM_WinSvc.Services
             }
             catch (Exception ex)
             {
+                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), LogType.Error);
             }
         }
 
@@ -571,6 +573,7 @@ namespace RCM_WinSvc.Services
             }
             catch (Exception ex)
             {
+                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), LogType.Error);
             }
         }
 
