@@ -315,7 +315,7 @@ namespace RCM_WinSvc.Services
             {
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", 3);
                 ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleGUID = {ModuleGUID}", 3);
-                using (var RCMode = new Databases.IxroLinModuleEntities())
+                using (var Context = new Databases.IxroLinModuleEntities())
                 {
                     string CheckType = Type;
                     switch (CheckType)
@@ -326,7 +326,7 @@ namespace RCM_WinSvc.Services
                             {
                                 // OrderByDescending with FirstOrDefault picks the largest revision
                                 // if duplicate rows exist; an empty match yields 0.
-                                Revision = RCMode.ModuleLists.Where(w => w.ModuleId == GUID && w.ModuleGUID == ModuleGUID).OrderByDescending(o => o.CurrentRevision).Select(s => s.CurrentRevision).FirstOrDefault();
+                                Revision = Context.ModuleLists.Where(w => w.ModuleId == GUID && w.ModuleGUID == ModuleGUID).OrderByDescending(o => o.CurrentRevision).Select(s => s.CurrentRevision).FirstOrDefault();
                             }
                             break;
                     }

@@ -28,25 +28,25 @@ namespace RCM_WinSvc.Services
                     //now check if the Application Pool Exists already
                     var isExistApplicationPool = IISManager.ApplicationPools.Any(t => t.Name == SiteName);
                     //now check if the Web Site Exists already
-                    var isExistSite = IISManager.Sites.FirstOrDefault(s => s.Name == SiteName);
-                    if (isExistSite != null)
+                    var site = IISManager.Sites.FirstOrDefault(s => s.Name == SiteName);
+                    if (site != null)
                     {
                         bool IsSiteExist = true;
                         if (IsGetFullAddress)
                         {
                             // ElementAt(0) throws when the site has no bindings; the catch then
                             // logs it and the empty result is returned.
-                            var IISUrl = isExistSite.Bindings.ElementAt(0).Protocol + "://";
-                            var domain = isExistSite.Bindings.ElementAt(0).EndPoint.Address.ToString();
-                            if (domain == "0.0.0.0") { domain = isExistSite.Bindings.ElementAt(0).Host; }
+                            var IISUrl = site.Bindings.ElementAt(0).Protocol + "://";
+                            var domain = site.Bindings.ElementAt(0).EndPoint.Address.ToString();
+                            if (domain == "0.0.0.0") { domain = site.Bindings.ElementAt(0).Host; }
                             result = IISUrl + domain;
-                            var port = (isExistSite.Bindings.ElementAt(0).EndPoint.Port != 80 && isExistSite.Bindings.ElementAt(0).EndPoint.Port != 443) ? $":{isExistSite.Bindings.ElementAt(0).EndPoint.Port.ToString()}/" : $"/";
+                            var port = (site.Bindings.ElementAt(0).EndPoint.Port != 80 && site.Bindings.ElementAt(0).EndPoint.Port != 443) ? $":{site.Bindings.ElementAt(0).EndPoint.Port.ToString()}/" : $"/";
                             result += port;
                         }
                         else
                         {
-                            result = isExistSite.Bindings.ElementAt(0).EndPoint.Address.ToString();
-                            if (result == "0.0.0.0") { result = isExistSite.Bindings.ElementAt(0).Host; }
+                            result = site.Bindings.ElementAt(0).EndPoint.Address.ToString();
+                            if (result == "0.0.0.0") { result = site.Bindings.ElementAt(0).Host; }
                         }
                     }
                 }

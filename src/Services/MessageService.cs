@@ -30,7 +30,7 @@ namespace RCM_WinSvc.Services
         /// <param name="Content">Message content</param>
         /// <param name="ServerName">Server name</param>
         /// <returns></returns>
-        public static List<string> ProcessSendPfflineMessage(bool IsUsingDefault, string ChannelContentString, string Content, string ServerName)
+        public static List<string> ProcessSendOfflineMessage(bool IsUsingDefault, string ChannelContentString, string Content, string ServerName)
         {
             // Log lines from this method are written under the name "ServiceMonitoring".
             string MethodName = "ServiceMonitoring";
@@ -92,15 +92,15 @@ namespace RCM_WinSvc.Services
         /// <summary>
         /// Send Telegram Message to multiple chat
         /// </summary>
-        /// <param name="ChennelDetails">ChennelDetails</param>
+        /// <param name="ChannelDetails">ChannelDetails</param>
         /// <param name="Content">Content</param>
-        public static void SendTelegramMessageToMultipleChat(string ChennelDetails, string Content)
+        public static void SendTelegramMessageToMultipleChat(string ChannelDetails, string Content)
         {
             string MethodName = "SendTelegramMessageToMultipleChat";
             try
             {
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", Priority.normal);
-                List<SendTelegramMessageVM> TelegramList = JsonConvert.DeserializeObject<List<SendTelegramMessageVM>>(ChennelDetails);
+                List<SendTelegramMessageVM> TelegramList = JsonConvert.DeserializeObject<List<SendTelegramMessageVM>>(ChannelDetails);
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "TelegramList Count = " + (TelegramList == null ? 0 : TelegramList.Count).ToString(), Priority.normal);
                 TelegramList.ForEach(x =>
                 {

@@ -74,16 +74,16 @@ namespace RCM_WinSvc.Services
             ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", Priority.normal);
             // An empty string from GetMiscGuid makes this constructor throw. That happens outside
             // the try block, so the exception reaches the caller.
-            Guid Guid = new Guid(GetMiscGuid((int)MiscEnum.MULastBackOnline));
-            ServiceLogger.WriteToFile(ServiceName, MethodName, "Guid = " + Guid.ToString(), Priority.normal);
-            string SetttingName = "ModuleUpdateLastBackOnline";
+            Guid MiscRowId = new Guid(GetMiscGuid((int)MiscEnum.MULastBackOnline));
+            ServiceLogger.WriteToFile(ServiceName, MethodName, "Guid = " + MiscRowId.ToString(), Priority.normal);
+            string SettingName = "ModuleUpdateLastBackOnline";
             string ModuleUpdaterGuid = Utility.GetIxroLinModuleGUID((int)IxroLinModuleEnum.ModuleUpdater);
             ServiceLogger.WriteToFile(ServiceName, MethodName, "MU Guid = " + ModuleUpdaterGuid, Priority.normal);
-            List<ModuleUpdaterLastBackOnlineVM> List = new List<ModuleUpdaterLastBackOnlineVM>();
+            List<ModuleUpdaterLastBackOnlineVM> LastBackOnlineList = new List<ModuleUpdaterLastBackOnlineVM>();
             try
             {
                 
-                string SettingValue = GetMisc(Guid);
+                string SettingValue = GetMisc(MiscRowId);
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "SettingValue = " + SettingValue, Priority.normal);
                 // A Misc row whose SettingValue is empty also takes this branch, and Add then
                 // inserts a second row with the same RowId.
@@ -94,23 +94,23 @@ namespace RCM_WinSvc.Services
                     {
                         // The inner join keeps only modules whose ServiceMonitorId matches a
                         // monitor row. Modules with no monitor id are left out of the saved list.
-                        List = (from ml in _ixroLinModuleEntities.ModuleLists
-                                join sml in _ixroLinModuleEntities.ServiceMonitorLists on ml.ServiceMonitorId equals sml.ServiceId
-                                where ml.ModuleId == ModuleUpdaterGuid
-                                select new ModuleUpdaterLastBackOnlineVM()
-                                {
-                                    ServiceId = sml.ServiceId,
-                                    ModuleGuid = ml.ModuleGUID,
-                                    LastBackOnlineDateTime = sml.LastHeartBeat
-                                }).ToList();
+                        LastBackOnlineList = (from ml in _ixroLinModuleEntities.ModuleLists
+                                              join sml in _ixroLinModuleEntities.ServiceMonitorLists on ml.ServiceMonitorId equals sml.ServiceId
+                                              where ml.ModuleId == ModuleUpdaterGuid
+                                              select new ModuleUpdaterLastBackOnlineVM()
+                                              {
+                                                  ServiceId = sml.ServiceId,
+                                                  ModuleGuid = ml.ModuleGUID,
+                                                  LastBackOnlineDateTime = sml.LastHeartBeat
+                                              }).ToList();
 
                         Misc _misc = new Misc();
-                        _misc.RowId = Guid;
-                        _misc.SettingName = SetttingName;
+                        _misc.RowId = MiscRowId;
+                        _misc.SettingName = SettingName;
                         // The stored JSON must keep the property names of
                         // ModuleUpdaterLastBackOnlineVM so that the else branch can deserialize
                         // it.
-                        _misc.SettingValue = Utility.ConvertModelToString(List, false);
+                        _misc.SettingValue = Utility.ConvertModelToString(LastBackOnlineList, false);
                         _ixroLinModuleEntities.Miscs.Add(_misc);
                         _ixroLinModuleEntities.SaveChanges();
                     }
@@ -120,9 +120,9 @@ namespace RCM_WinSvc.Services
                     ServiceLogger.WriteToFile(ServiceName, MethodName, "Else", Priority.normal);
                     // The stored JSON text "null" deserializes to null, so this method can return
                     // null instead of a list.
-                    List = JsonConvert.DeserializeObject<List<ModuleUpdaterLastBackOnlineVM>>(SettingValue);
+                    LastBackOnlineList = JsonConvert.DeserializeObject<List<ModuleUpdaterLastBackOnlineVM>>(SettingValue);
                 }
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "MU Last Back Online List = " + Utility.ConvertModelToString(List, false), Priority.normal);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "MU Last Back Online List = " + Utility.ConvertModelToString(LastBackOnlineList, false), Priority.normal);
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", Priority.unimportant);
             }
             catch (Exception ex)
@@ -131,7 +131,7 @@ namespace RCM_WinSvc.Services
             }
             // After an exception this is the empty list, or whatever was assigned before the
             // failure.
-            return List;
+            return LastBackOnlineList;
         }
         /// <summary>
         /// Asks the local module API to fill in missing monitor ids, and only when at least one

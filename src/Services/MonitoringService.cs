@@ -32,7 +32,7 @@ namespace RCM_WinSvc.Services
             string MethodName = "ServiceMonitoring";
             try
             {
-                string GetDatamanUrl = SystemSettingsService.GetDataManagerUrl();
+                string DataManagerUrl = SystemSettingsService.GetDataManagerUrl();
 
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", LogType.Info);
 
@@ -240,7 +240,7 @@ namespace RCM_WinSvc.Services
                                 };
                                 // MessageType 1 goes to the chat room payload. The same text is
                                 // sent again as a Telegram message below.
-                                string response = WebClientService.WebClientPostAPICall(GetDatamanUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
+                                string response = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
 
                                 TelegramMessagePayloadViewModel telegramPayload = new TelegramMessagePayloadViewModel
                                 {
@@ -252,7 +252,7 @@ namespace RCM_WinSvc.Services
                                     MessageType = 5, //to Telegram
                                     MessageObject = telegramPayload
                                 };
-                                string response2 = WebClientService.WebClientPostAPICall(GetDatamanUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
+                                string response2 = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
                             }
 
                             ServiceLogger.WriteToFile(ServiceName, MethodName, message, LogType.Info);
@@ -330,7 +330,7 @@ namespace RCM_WinSvc.Services
                                 MessageType = 1,
                                 MessageObject = rocketChatPayload
                             };
-                            string response = WebClientService.WebClientPostAPICall(GetDatamanUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
+                            string response = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
 
                             TelegramMessagePayloadViewModel telegramPayload = new TelegramMessagePayloadViewModel
                             {
@@ -342,7 +342,7 @@ namespace RCM_WinSvc.Services
                                 MessageType = 5, //to Telegram
                                 MessageObject = telegramPayload
                             };
-                            string response2 = WebClientService.WebClientPostAPICall(GetDatamanUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
+                            string response2 = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
 
                             ServiceLogger.WriteToFile(ServiceName, MethodName, message, LogType.Info);
                         }
@@ -415,7 +415,7 @@ namespace RCM_WinSvc.Services
                 int DownCountThreshold = 4;
 
                 string message = "";
-                string GetDatamanUrl = SystemSettingsService.GetDataManagerUrl();
+                string DataManagerUrl = SystemSettingsService.GetDataManagerUrl();
                 if (ConfigurationService.IsCentralServerListenerAlive)
                 {
                     ServiceLogger.WriteToFile(ServiceName, MethodName, "Web Socket Alive", LogType.Info);
@@ -435,7 +435,7 @@ namespace RCM_WinSvc.Services
                             MessageType = 1,
                             MessageObject = rocketChatPayload
                         };
-                        string response = WebClientService.WebClientPostAPICall(GetDatamanUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
+                        string response = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
 
                         TelegramMessagePayloadViewModel telegramPayload = new TelegramMessagePayloadViewModel
                         {
@@ -447,7 +447,7 @@ namespace RCM_WinSvc.Services
                             MessageType = 5, //to Telegram
                             MessageObject = telegramPayload
                         };
-                        string response2 = WebClientService.WebClientPostAPICall(GetDatamanUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
+                        string response2 = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
                     }
 
                     // Any successful check clears the run of failures, whether or not a message
@@ -475,7 +475,7 @@ namespace RCM_WinSvc.Services
                             MessageType = 1,
                             MessageObject = rocketChatPayload
                         };
-                        string response = WebClientService.WebClientPostAPICall(GetDatamanUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
+                        string response = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
 
                         TelegramMessagePayloadViewModel telegramPayload = new TelegramMessagePayloadViewModel
                         {
@@ -487,7 +487,7 @@ namespace RCM_WinSvc.Services
                             MessageType = 5, //to Telegram
                             MessageObject = telegramPayload
                         };
-                        string response2 = WebClientService.WebClientPostAPICall(GetDatamanUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
+                        string response2 = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
                     }
                 }
 
@@ -584,7 +584,7 @@ namespace RCM_WinSvc.Services
         /// </summary>
         public static bool EvaluateModuleStatus(string JsonPathSyntax, string statusPayload = null, string serviceName = null, string expectedResponse = null)
         {
-            string x = @"
+            string restartingSamplePayload = @"
                 {
                     'jobs': [{
                         'jid': '167f53acd9c3b4a7b071c4074eaa0c15',
@@ -730,7 +730,7 @@ namespace RCM_WinSvc.Services
                 }
                 ";
 
-                                                string z = @"
+            string runningSamplePayload = @"
                 {
                     'jobs': [{
                         'jid': '167f53acd9c3b4a7b071c4074eaa0c15',
@@ -894,14 +894,14 @@ namespace RCM_WinSvc.Services
                 {
                     // An object-rooted payload is tried first. If it fails to parse as an object,
                     // the exception falls through to the array attempt.
-                    JObject data2 = JObject.Parse(statusPayload);
+                    JObject statusObject = JObject.Parse(statusPayload);
 
-                    JToken a = (JToken) data2.SelectToken(JsonPathSyntax);
+                    JToken status = (JToken) statusObject.SelectToken(JsonPathSyntax);
 
                     // A path matching nothing compares "" with the expected value, so it fails
                     // unless the expected value is empty. An empty expected value was already
                     // rejected above.
-                    result = (a ?? "").ToString() == expectedResponse;
+                    result = (status ?? "").ToString() == expectedResponse;
 
                     return result;
                 }
@@ -913,11 +913,11 @@ namespace RCM_WinSvc.Services
                 {
                     // Array-rooted payloads are read here. First() throws when the path selects
                     // nothing, which ends as false.
-                    JArray data3 = JArray.Parse(statusPayload);
+                    JArray statusArray = JArray.Parse(statusPayload);
 
-                    String a = data3.SelectTokens(JsonPathSyntax).First().ToString();
+                    String status = statusArray.SelectTokens(JsonPathSyntax).First().ToString();
 
-                    result = (string)(a ?? "") == expectedResponse;
+                    result = (string)(status ?? "") == expectedResponse;
 
                     return result;
                 }

@@ -14,11 +14,11 @@ namespace RCM_WinSvc.Tests
     public class MessageServiceTests
     {
         [DbFact]
-        public void ProcessSendPfflineMessageSendsTheOfflineMessageWithTheDefaultChannel()
+        public void ProcessSendOfflineMessageSendsTheOfflineMessageWithTheDefaultChannel()
         {
             using (TestEnvironment env = new TestEnvironment())
             {
-                List<string> result = MessageService.ProcessSendPfflineMessage(true, "ignored", "Pumps 2 & 3 are offline", "Plant #1");
+                List<string> result = MessageService.ProcessSendOfflineMessage(true, "ignored", "Pumps 2 & 3 are offline", "Plant #1");
 
                 Assert.Equal(new List<string> { "true" }, result);
                 Assert.Single(env.Calls("POST /api/action/sendMessage?MessageType=0&ChannelDetails=default-channel&Message=Pumps 2 & 3 are offline&ServerName=Plant #1"));
