@@ -6,7 +6,8 @@ using System.IO;
 namespace RCM_WinSvc.Loggers
 {
     /// <summary>
-    /// The levels line up with the plain ints the callers also use.
+    /// Priority's levels line up with LogType's: high is Error, unimportant Complete, system
+    /// Warning and normal Info.
     /// </summary>
     public enum Priority { high, unimportant, system, normal }
     public enum LogType { Error, Complete, Warning, Info }

@@ -25,16 +25,16 @@ namespace RCM_WinSvc.Services
             string MethodName = "AppsDownload";
             try
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", LogType.Info);
                 if (WebClientService.CanConnectToCentralServer(SystemSettingsService.GetCentralServerUrl()))
                 {
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Can contact to central server.", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Can contact to central server.", LogType.Info);
                     // The Key query value picks the package family; ModuleDownload asks for
                     // "Module" at the same endpoint.
                     var ApplistURL = $@"{SystemSettingsService.GetCentralServerUrl()}api/action/GetUpdateZIPTypeList?Key=Apps";
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetAPPListURL = {ApplistURL}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetAPPListURL = {ApplistURL}", LogType.Info);
                     var APPListResponse = WebClientService.WebClientGetAPICall(ApplistURL);
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetAPPListResponse = {APPListResponse}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetAPPListResponse = {APPListResponse}", LogType.Info);
                     // An empty or null response becomes an empty list, so the loop below is
                     // skipped rather than failing on a null deserialize result.
                     var APPIDList = !string.IsNullOrEmpty(APPListResponse) ? JsonConvert.DeserializeObject<List<string>>(APPListResponse) : new List<string>();
@@ -46,34 +46,34 @@ namespace RCM_WinSvc.Services
                             // history of the app comes back, unlike the module path, which asks
                             // only for releases after the local revision.
                             var RevisionListURL = $@"{SystemSettingsService.GetCentralServerUrl()}api/action/GetUpdateArchiveDetails?GUID={x}&IsReleasedOnly=false&ModuleType=2";
-                            ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleRevisionListURL = {RevisionListURL}", 3);
+                            ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleRevisionListURL = {RevisionListURL}", LogType.Info);
 
                             var RevisionListReponse = WebClientService.WebClientGetAPICall(RevisionListURL);
-                            ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleRevisionListResponse = {RevisionListReponse}", 3);
+                            ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleRevisionListResponse = {RevisionListReponse}", LogType.Info);
 
                             var CentralModuleVersionList = !string.IsNullOrEmpty(RevisionListReponse) ? JsonConvert.DeserializeObject<List<RCM_WinSvc.Databases.ModuleVersion>>(RevisionListReponse) : new List<Databases.ModuleVersion>();
                             if (CentralModuleVersionList.Count() != 0)
                             {
-                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleVersionList count not equal to 0", 3);
+                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleVersionList count not equal to 0", LogType.Info);
                                 // Reads the second underscore-separated part of the first zip
                                 // name. A name with no underscore logs an empty app name.
-                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"App Name = {CentralModuleVersionList[0].ZipFileName.Split('_').ElementAtOrDefault(1)}", 3);
+                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"App Name = {CentralModuleVersionList[0].ZipFileName.Split('_').ElementAtOrDefault(1)}", LogType.Info);
                                 CentralModuleVersionList.ForEach(f =>
                                 {
                                     // The same relative path is used both under the local module
                                     // root and after the central server URL, so the local folder
                                     // layout mirrors the server's download layout.
                                     var path = Utility.GetDownloadZIPFilePath(f, "Apps");
-                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Path = {path}", 3);
+                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Path = {path}", LogType.Info);
                                     var storepath = Utility.IxroLinModuleRoot() + path;
-                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"StorePath = {storepath}", 3);
+                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"StorePath = {storepath}", LogType.Info);
                                     // The folder is created before the file name is checked below,
                                     // so a rejected name can still leave an empty folder behind.
                                     Utility.CreateDirectoryIfNotExists(storepath);
                                     var DownloadURL = $@"{SystemSettingsService.GetCentralServerUrl()}{path}{f.ZipFileName}";
-                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"DownloadUrl = {DownloadURL}", 3);
+                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"DownloadUrl = {DownloadURL}", LogType.Info);
                                     var DownloadFilePath = storepath + f.ZipFileName;
-                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"DownloadLocalPath = {DownloadFilePath}", 3);
+                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"DownloadLocalPath = {DownloadFilePath}", LogType.Info);
                                     try
                                     {
                                         // The name comes from the server response and is appended
@@ -82,7 +82,7 @@ namespace RCM_WinSvc.Services
                                         // before anything is written.
                                         if (!IsPlainFileName(f.ZipFileName))
                                         {
-                                            ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Invalid file name {f.ZipFileName}", 2);
+                                            ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Invalid file name {f.ZipFileName}", LogType.Warning);
                                             // Inside ForEach, return only ends this lambda call,
                                             // so the next revision is still processed.
                                             return;
@@ -90,41 +90,41 @@ namespace RCM_WinSvc.Services
                                         bool IsDownloadRequired = false;
                                         if (System.IO.File.Exists(DownloadFilePath))
                                         {
-                                            ServiceLogger.WriteToFile(ServiceName, MethodName, "File Exists.", 3);
+                                            ServiceLogger.WriteToFile(ServiceName, MethodName, "File Exists.", LogType.Info);
                                             // A file that is already there and whose MD5 equals
                                             // the published one is kept. Any mismatch, including a
                                             // partial earlier download, makes it be fetched again.
                                             var md5 = Utility.MD5Generator(DownloadFilePath);
                                             if (md5 == f.UpdateArchiveMd5)
                                             {
-                                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"MD5 match for {f.ZipFileName}", 3);
+                                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"MD5 match for {f.ZipFileName}", LogType.Info);
                                             }
                                             else
                                             {
-                                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"MD5 not match for  = {f.ZipFileName}", 3);
+                                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"MD5 not match for  = {f.ZipFileName}", LogType.Info);
                                                 IsDownloadRequired = true;
                                             }
                                         }
                                         else
                                         {
-                                            ServiceLogger.WriteToFile(ServiceName, MethodName, "File Not Exists.", 3);
+                                            ServiceLogger.WriteToFile(ServiceName, MethodName, "File Not Exists.", LogType.Info);
                                             IsDownloadRequired = true;
                                         }
                                         bool result = false;
                                         if (IsDownloadRequired)
                                         {
-                                            ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Download File {f.ZipFileName}", 3);
+                                            ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Download File {f.ZipFileName}", LogType.Info);
                                             // The expected MD5 is passed in, so the helper can
                                             // check the new file; a false result is only logged
                                             // and the next revision goes on.
                                             result = WebClientService.WebClientDownloadFile(DownloadURL, DownloadFilePath, f.UpdateArchiveMd5);
                                             if (result)
                                             {
-                                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File Download Sucess for {f.ZipFileName}", 3);
+                                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File Download Sucess for {f.ZipFileName}", LogType.Info);
                                             }
                                             else
                                             {
-                                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File Download failed for {f.ZipFileName}", 3);
+                                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File Download failed for {f.ZipFileName}", LogType.Info);
                                             }
                                         }
                                     }
@@ -132,7 +132,7 @@ namespace RCM_WinSvc.Services
                                     {
                                         // This per-file catch keeps one bad package from stopping
                                         // the rest of the list.
-                                        ServiceLogger.WriteToFile(ServiceName, MethodName, f.ZipFileName + " | " + ex.GetExceptionDetails(), 2);
+                                        ServiceLogger.WriteToFile(ServiceName, MethodName, f.ZipFileName + " | " + ex.GetExceptionDetails(), LogType.Warning);
                                     }
                                 });
                             }
@@ -142,13 +142,13 @@ namespace RCM_WinSvc.Services
                 }
                 else
                 {
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Unable to contact to central server.", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Unable to contact to central server.", LogType.Info);
                 }
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", 1);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", LogType.Complete);
             }
             catch (Exception ex)
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), 0);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), LogType.Error);
             }
         }
         /// <summary>
@@ -160,19 +160,19 @@ namespace RCM_WinSvc.Services
             string MethodName = "ModuleDownload";
             try
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", LogType.Info);
                 if (WebClientService.CanConnectToCentralServer(SystemSettingsService.GetCentralServerUrl()))
                 {
                     var ModulelistURL = $@"{SystemSettingsService.GetCentralServerUrl()}api/action/GetUpdateZIPTypeList?Key=Module";
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleListURL = {ModulelistURL}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleListURL = {ModulelistURL}", LogType.Info);
                     var ModuleListResponse = WebClientService.WebClientGetAPICall(ModulelistURL);
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleListResponse = {ModuleListResponse}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleListResponse = {ModuleListResponse}", LogType.Info);
 
                     // An empty or null response gives an empty list and nothing is downloaded.
                     var ModuleIDList = !string.IsNullOrEmpty(ModuleListResponse) ? JsonConvert.DeserializeObject<List<string>>(ModuleListResponse) : new List<string>();
                     if (ModuleIDList.Count() != 0)
                     {
-                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Module ID List not equal to 0", 3);
+                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Module ID List not equal to 0", LogType.Info);
                         ModuleIDList.ForEach(x =>
                         {
                             // Each module is handled by a method that catches its own exceptions,
@@ -183,13 +183,13 @@ namespace RCM_WinSvc.Services
                 }
                 else
                 {
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Unable to contact to central server.", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Unable to contact to central server.", LogType.Info);
                 }
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", 1);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", LogType.Complete);
             }
             catch (Exception ex)
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), 0);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), LogType.Error);
             }
         }
 
@@ -206,87 +206,87 @@ namespace RCM_WinSvc.Services
                 // Revision lookup is scoped to this server's ModuleGUID; another server's rows in
                 // the same table do not count.
                 var CurrentRevision = GetCurrentRevision("Module", ModuleID, ModuleGUID);
-                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"CurrentRevision = {CurrentRevision.ToString()}", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"CurrentRevision = {CurrentRevision.ToString()}", LogType.Info);
                 var RevisionListURL = $@"{SystemSettingsService.GetCentralServerUrl()}api/action/GetUpdateArchiveDetails?GUID={ModuleID}&IsReleasedOnly=true&CurrentRevision={CurrentRevision.ToString()}&ModuleType=1";
-                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleRevisionListURL = {RevisionListURL}", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleRevisionListURL = {RevisionListURL}", LogType.Info);
                 var RevisionListReponse = WebClientService.WebClientGetAPICall(RevisionListURL);
-                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleRevisionListResponse = {RevisionListReponse}", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GetModuleRevisionListResponse = {RevisionListReponse}", LogType.Info);
                 var CentralModuleVersionList = !string.IsNullOrEmpty(RevisionListReponse) ? JsonConvert.DeserializeObject<List<RCM_WinSvc.Databases.ModuleVersion>>(RevisionListReponse) : new List<Databases.ModuleVersion>();
                 if (CentralModuleVersionList.Count() != 0)
                 {
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleVersionList count not equal to 0", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleVersionList count not equal to 0", LogType.Info);
                     CentralModuleVersionList.ForEach(f =>
                     {
                         var path = Utility.GetDownloadZIPFilePath(f, "Module");
-                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Path = {path}", 3);
+                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Path = {path}", LogType.Info);
                         var storepath = Utility.IxroLinModuleRoot() + path;
-                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"StorePath = {storepath}", 3);
+                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"StorePath = {storepath}", LogType.Info);
                         Utility.CreateDirectoryIfNotExists(storepath);
                         var DownloadURL = $@"{SystemSettingsService.GetCentralServerUrl()}{path}{f.ZipFileName}";
-                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"DownloadUrl = {DownloadURL}", 3);
+                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"DownloadUrl = {DownloadURL}", LogType.Info);
                         var DownloadFilePath = storepath + f.ZipFileName;
-                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"DownloadLocalPath = {DownloadFilePath}", 3);
+                        ServiceLogger.WriteToFile(ServiceName, MethodName, $@"DownloadLocalPath = {DownloadFilePath}", LogType.Info);
                         try
                         {
                             // Same bare-file-name rule as for apps: the name comes from the server
                             // and must not reach outside storepath.
                             if (!IsPlainFileName(f.ZipFileName))
                             {
-                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Invalid file name {f.ZipFileName}", 2);
+                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Invalid file name {f.ZipFileName}", LogType.Warning);
                                 return;
                             }
                             bool IsDownloadRequired = false;
                             if (System.IO.File.Exists(DownloadFilePath))
                             {
-                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File exist {f.ZipFileName}", 3);
+                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File exist {f.ZipFileName}", LogType.Info);
                                 var md5 = Utility.MD5Generator(DownloadFilePath);
                                 if (md5 == f.UpdateArchiveMd5)
                                 {
-                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"MD5 Match for {f.ZipFileName}", 3);
+                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"MD5 Match for {f.ZipFileName}", LogType.Info);
                                 }
                                 else
                                 {
-                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"MD5 Not Match for {f.ZipFileName}", 3);
+                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"MD5 Not Match for {f.ZipFileName}", LogType.Info);
                                     IsDownloadRequired = true;
                                 }
 
                             }
                             else
                             {
-                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File not exist {f.ZipFileName}", 3);
+                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File not exist {f.ZipFileName}", LogType.Info);
                                 IsDownloadRequired = true;
                             }
                             bool result = false;
                             if (IsDownloadRequired)
                             {
-                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Download File {f.ZipFileName}", 3);
+                                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Download File {f.ZipFileName}", LogType.Info);
                                 result = WebClientService.WebClientDownloadFile(DownloadURL, DownloadFilePath, f.UpdateArchiveMd5);
                                 if (result)
                                 {
-                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File Download Success for {f.ZipFileName}", 3);
+                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File Download Success for {f.ZipFileName}", LogType.Info);
                                 }
                                 else
                                 {
-                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File Download Failed for {f.ZipFileName}", 3);
+                                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"File Download Failed for {f.ZipFileName}", LogType.Info);
                                 }
                             }
                         }
                         catch (Exception ex)
                         {
-                            ServiceLogger.WriteToFile(ServiceName, MethodName, f.ZipFileName + " | " + ex.GetExceptionDetails(), 2);
+                            ServiceLogger.WriteToFile(ServiceName, MethodName, f.ZipFileName + " | " + ex.GetExceptionDetails(), LogType.Warning);
                         }
 
                     });
                 }
                 else
                 {
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleVersionList = {CentralModuleVersionList.Count().ToString()}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleVersionList = {CentralModuleVersionList.Count().ToString()}", LogType.Info);
                 }
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", 1);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", LogType.Complete);
             }
             catch (Exception ex)
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), 0);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), LogType.Error);
             }
         }
         /// <summary>
@@ -313,8 +313,8 @@ namespace RCM_WinSvc.Services
             string MethodName = $@"GetCurrentRevisionFor{Type}-{GUID}";
             try
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", 3);
-                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleGUID = {ModuleGUID}", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", LogType.Info);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleGUID = {ModuleGUID}", LogType.Info);
                 using (var Context = new Databases.IxroLinModuleEntities())
                 {
                     string CheckType = Type;
@@ -330,14 +330,14 @@ namespace RCM_WinSvc.Services
                             }
                             break;
                     }
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Revision = {Revision.ToString()}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Revision = {Revision.ToString()}", LogType.Info);
                 }
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", 1);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", LogType.Complete);
 
             }
             catch (Exception ex)
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), 0);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), LogType.Error);
             }
             return Revision;
         }

@@ -1,4 +1,5 @@
 using RCM_WinSvc.Databases;
+using RCM_WinSvc.Enums;
 using RCM_WinSvc.Helper;
 using RCM_WinSvc.Loggers;
 using System;
@@ -15,27 +16,27 @@ namespace RCM_WinSvc.Services
     {
         static string ServiceName = "HeartBeatService";
         /// <summary>
-        /// Updates the heartbeat for the service monitor tied to the module row with ID
-        /// GetIxroLinModuleGUID(7) under this server's ModuleGUID.
+        /// Updates the heartbeat for the service monitor tied to this server's module row whose ID
+        /// is the RCMWinSvc module ID.
         /// </summary>
         public static void SendRCMHeartBeatToLocal(string ModuleGUID)
         {
             string MethodName = "SendRCMHeartBeatToLocal";
             try
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", LogType.Info);
 
                 using (var Context = new IxroLinModuleEntities())
                 {
-                    string RCMWinSvcGUID = Utility.GetIxroLinModuleGUID(7);
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleGUID = {ModuleGUID}", 3);
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"RCMWinSvcGUID = {RCMWinSvcGUID}", 3);
+                    string RCMWinSvcGUID = Utility.GetIxroLinModuleGUID((int)IxroLinModuleEnum.RCMWinSvc);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleGUID = {ModuleGUID}", LogType.Info);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"RCMWinSvcGUID = {RCMWinSvcGUID}", LogType.Info);
                     // A missing row or a null ServiceMonitorId both become Guid.Empty, so the
                     // monitor lookup below finds nothing and the null access is caught and logged.
                     var ServiceMonitorId = Context.ModuleLists.Where(w => w.ModuleGUID == ModuleGUID && w.ModuleId == RCMWinSvcGUID).Select(s => s.ServiceMonitorId.HasValue ? s.ServiceMonitorId.Value : (Guid.Empty)).FirstOrDefault();
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ServiceMonitorId = {ServiceMonitorId.ToString()}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ServiceMonitorId = {ServiceMonitorId.ToString()}", LogType.Info);
                     var ServiceMonitor = Context.ServiceMonitorLists.Where(w => w.ServiceId == ServiceMonitorId).FirstOrDefault();
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ServiceMonitor = {Utility.ConvertModelToString(ServiceMonitor)}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ServiceMonitor = {Utility.ConvertModelToString(ServiceMonitor)}", LogType.Info);
                     ServiceMonitor.LastHeartBeat = DateTime.UtcNow;
                     ServiceMonitor.UpdatedDateTIme = DateTime.UtcNow;
                     // The entity is marked Modified, so SaveChanges writes every column of the
@@ -55,15 +56,15 @@ namespace RCM_WinSvc.Services
                     // The monitor update and the new log row are saved in one SaveChanges call, so
                     // either both are written or neither.
                     Context.SaveChanges();
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, "Updated RCMWinSvc Last Heartbeat.", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, "Updated RCMWinSvc Last Heartbeat.", LogType.Info);
 
 
                 }
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", 1);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", LogType.Complete);
             }
             catch (Exception ex)
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), 0);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), LogType.Error);
             }
         }
         /// <summary>
@@ -76,14 +77,14 @@ namespace RCM_WinSvc.Services
             string MethodName = "SendHeartBeatToLocal";
             try
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", LogType.Info);
 
                 using (var Context = new IxroLinModuleEntities())
                 {
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GUID = {GUID}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"GUID = {GUID}", LogType.Info);
                     var ServiceMonitorId = new Guid(GUID);
                     var ServiceMonitor = Context.ServiceMonitorLists.Where(w => w.ServiceId == ServiceMonitorId).FirstOrDefault();
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ServiceMonitor = {Utility.ConvertModelToString(ServiceMonitor)}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ServiceMonitor = {Utility.ConvertModelToString(ServiceMonitor)}", LogType.Info);
                     ServiceMonitor.LastHeartBeat = DateTime.UtcNow;
                     ServiceMonitor.UpdatedDateTIme = DateTime.UtcNow;
                     Context.Entry(ServiceMonitor).State = EntityState.Modified;
@@ -97,13 +98,13 @@ namespace RCM_WinSvc.Services
                     objLog.IsUpdatedToCentralServer = false;
                     Context.ServiceHeartBeatLogs.Add(objLog);
                     Context.SaveChanges();
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Updated {GUID} Last Heartbeat.", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Updated {GUID} Last Heartbeat.", LogType.Info);
                 }
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", 1);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", LogType.Complete);
             }
             catch (Exception ex)
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), 0);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, ex.GetExceptionDetails(), LogType.Error);
             }
         }
     }

@@ -21,7 +21,7 @@ namespace RCM_WinSvc.Services
             string result = string.Empty;
             try
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", LogType.Info);
                 string SiteName = "IxroLinModule";
                 using (ServerManager IISManager = new ServerManager(@"%windir%\system32\inetsrv\config\applicationhost.config"))
                 {
@@ -50,12 +50,12 @@ namespace RCM_WinSvc.Services
                         }
                     }
                 }
-                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"IP Address = {result}", 3);
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", 1);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"IP Address = {result}", LogType.Info);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", LogType.Complete);
             }
             catch (Exception ex)
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Catch = {Utility.ConvertModelToString(ex)}", 0);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Catch = {Utility.ConvertModelToString(ex)}", LogType.Error);
             }
             return result;
         }
@@ -69,27 +69,27 @@ namespace RCM_WinSvc.Services
             ModuleIdentification ThisServerModuleGUID = null;
             try
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Start", LogType.Info);
                 string ServerAddress = GetIxroLinModuleSiteIPAddress(false);
-                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Serverddress = {ServerAddress}", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Serverddress = {ServerAddress}", LogType.Info);
                 string IPAddress = Utility.GetIPAddress();
-                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"IPAddress = {IPAddress}", 3);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"IPAddress = {IPAddress}", LogType.Info);
                 using (IxroLinModuleEntities Context = new IxroLinModuleEntities())
                 {
                     // The count is taken before any insert, so the first row ever created becomes
                     // the primary server.
                     long RowCount = Context.ModuleIdentifications.Count();
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"RowCount = {RowCount.ToString()}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"RowCount = {RowCount.ToString()}", LogType.Info);
                     ThisServerModuleGUID = Context.ModuleIdentifications.Where(w => w.ServerAddress == ServerAddress).FirstOrDefault();
-                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ThisServerModuleGUID = {Utility.ConvertModelToString(ThisServerModuleGUID)}", 3);
+                    ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ThisServerModuleGUID = {Utility.ConvertModelToString(ThisServerModuleGUID)}", LogType.Info);
                     if (ThisServerModuleGUID == null)
                     {
-                        ServiceLogger.WriteToFile(ServiceName, MethodName, "CHeck with IP Address", 3);
+                        ServiceLogger.WriteToFile(ServiceName, MethodName, "CHeck with IP Address", LogType.Info);
                         ThisServerModuleGUID = Context.ModuleIdentifications.Where(w => w.ServerAddress == IPAddress).FirstOrDefault();
                     }
                     if (ThisServerModuleGUID == null)
                     {
-                        ServiceLogger.WriteToFile(ServiceName, MethodName, "Not exist create new one", 3);
+                        ServiceLogger.WriteToFile(ServiceName, MethodName, "Not exist create new one", LogType.Info);
                         ModuleIdentification objNew = new ModuleIdentification();
                         objNew.GUID = Guid.NewGuid();
                         // The site address is preferred for a new row; the machine IP is used only
@@ -107,14 +107,14 @@ namespace RCM_WinSvc.Services
                         Context.ModuleIdentifications.Add(objNew);
                         Context.SaveChanges();
                         ThisServerModuleGUID = objNew;
-                        ServiceLogger.WriteToFile(ServiceName, MethodName, "Finish Create", 3);
+                        ServiceLogger.WriteToFile(ServiceName, MethodName, "Finish Create", LogType.Info);
                     }
                 }
-                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", 1);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", LogType.Complete);
             }
             catch (Exception ex)
             {
-                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Catch Ex = {Utility.ConvertModelToString(ex)}", 0);
+                ServiceLogger.WriteToFile(ServiceName, MethodName, $@"Catch Ex = {Utility.ConvertModelToString(ex)}", LogType.Error);
             }
             return ThisServerModuleGUID;
         }

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using RCM_WinSvc.Databases;
+using RCM_WinSvc.Enums;
 using RCM_WinSvc.Helper;
 using RCM_WinSvc.Loggers;
 using RCM_WinSvc.ViewModels;
@@ -41,7 +42,7 @@ namespace RCM_WinSvc.Services
 
                 List<ServiceMonitorList> serviceMonitorLists = new List<ServiceMonitorList>();
 
-                string ModuleUpdaterGUID = Utility.GetIxroLinModuleGUID(0);
+                string ModuleUpdaterGUID = Utility.GetIxroLinModuleGUID((int)IxroLinModuleEnum.ModuleUpdater);
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "ModuleUpdaterGUID = " + ModuleUpdaterGUID, LogType.Info);
 
                 List<ModuleUpdaterAvoidFalseAlarmVM> moduleUpdaterAvoidFalseAlarmList = new List<ModuleUpdaterAvoidFalseAlarmVM>();
@@ -82,7 +83,7 @@ namespace RCM_WinSvc.Services
                 serviceMonitorLists.ForEach(x =>
                 {
                     bool updated = false;
-                    if (x.ProjectType == 1) //is a Website
+                    if (x.ProjectType == (long)ModuleListProjectType.Website)
                     {
                         ServiceLogger.WriteToFile(ServiceName, MethodName, "Websites", LogType.Info);
 
@@ -178,7 +179,7 @@ namespace RCM_WinSvc.Services
                     // and a ping succeeded in this pass. A healthy website with DownCount 0
                     // matches neither branch and is left as is. Other project types compare the
                     // age of the last heartbeat with the offline threshold instead.
-                    if ((x.ProjectType != 1 && (DateTime.UtcNow - x.LastHeartBeat).TotalMilliseconds <= Convert.ToDouble(x.ServiceOfflineThreshold)) || (x.ProjectType == 1 && x.DownCount > 0 && updated))
+                    if ((x.ProjectType != (long)ModuleListProjectType.Website && (DateTime.UtcNow - x.LastHeartBeat).TotalMilliseconds <= Convert.ToDouble(x.ServiceOfflineThreshold)) || (x.ProjectType == (long)ModuleListProjectType.Website && x.DownCount > 0 && updated))
                     {
                         //is back online - revert back DownCount to 0
                         bool CanSendMessage = false;
@@ -262,7 +263,7 @@ namespace RCM_WinSvc.Services
                             ServiceLogger.WriteToFile(ServiceName, MethodName, "Cannot Send Message", LogType.Info);
                         }
                     }
-                    else if ((x.ProjectType != 1 && (DateTime.UtcNow - x.LastHeartBeat).TotalMilliseconds > Convert.ToDouble(x.ServiceOfflineThreshold)) || (x.ProjectType == 1 && x.DownCount >= 0 && !updated))
+                    else if ((x.ProjectType != (long)ModuleListProjectType.Website && (DateTime.UtcNow - x.LastHeartBeat).TotalMilliseconds > Convert.ToDouble(x.ServiceOfflineThreshold)) || (x.ProjectType == (long)ModuleListProjectType.Website && x.DownCount >= 0 && !updated))
                     {
                         bool CanSendMessage = false;
                         moduleUpdaterAvoidFalseAlarmList.ForEach(y =>
@@ -310,7 +311,7 @@ namespace RCM_WinSvc.Services
                             string message = string.Format("{3} Server {0} ({1}) is currently offline. ||The current offline count is {2}.|| ||", x.ServiceName, ThisServerAddress, x.DownCount, ServerName);
                             // Websites have no offline threshold, so their text leaves that line
                             // out.
-                            string lastSuccessfulPingMsg = x.ProjectType == 1 ?
+                            string lastSuccessfulPingMsg = x.ProjectType == (long)ModuleListProjectType.Website ?
                                           string.Format("Last successful ping was: {0} ||The interval to check Service Monitor status is {1}. ",
                                           x.LastHeartBeat.ToString("yyyy-MM-dd HH:mm"), Utility.HumanReadableTimespan(timerRepeatInterval))
                                           : string.Format("Last successful ping was: {0} ||The interval to check Service Monitor status is {1}. ||The Offline Threshold for this service is {2}.",
@@ -374,7 +375,7 @@ namespace RCM_WinSvc.Services
 
                     // With no configured id, a new random Guid matches no row. The back-online
                     // list is then simply not saved.
-                    Guid MUBackOnlineGuid = !string.IsNullOrEmpty(MiscellaneousService.GetMiscGuid(0)) ? new Guid(MiscellaneousService.GetMiscGuid(0)) : Guid.NewGuid();
+                    Guid MUBackOnlineGuid = !string.IsNullOrEmpty(MiscellaneousService.GetMiscGuid((int)MiscEnum.MULastBackOnline)) ? new Guid(MiscellaneousService.GetMiscGuid((int)MiscEnum.MULastBackOnline)) : Guid.NewGuid();
                     Misc backOnlineSetting = _db.Miscs.Where(w => w.RowId == MUBackOnlineGuid).FirstOrDefault();
                     if (backOnlineSetting != null)
                     {
@@ -539,7 +540,7 @@ namespace RCM_WinSvc.Services
                                 Type = "",
                                 ServiceName = "ServerListener",
                                 ServiceUrl = "",
-                                ProjectType = 4,
+                                ProjectType = (long)ModuleListProjectType.Others,
                                 DownCount = 0,
                                 OnlineRespondValue = "",
                                 NeedMonitor = true,
