@@ -200,7 +200,7 @@ namespace RCM_WinSvc.Services
         /// </summary>
         public static void CompareVersionAndDownloadFile(string ModuleGUID, string ModuleID)
         {
-            string MethodName = $@"CompareVersionAndDownloadFile";
+            string MethodName = "CompareVersionAndDownloadFile";
             try
             {
                 // Revision lookup is scoped to this server's ModuleGUID; another server's rows in
@@ -317,8 +317,7 @@ namespace RCM_WinSvc.Services
                 ServiceLogger.WriteToFile(ServiceName, MethodName, $@"ModuleGUID = {ModuleGUID}", LogType.Info);
                 using (var Context = new Databases.IxroLinModuleEntities())
                 {
-                    string CheckType = Type;
-                    switch (CheckType)
+                    switch (Type)
                     {
                         case "Apps":
                             break;

@@ -25,13 +25,10 @@ namespace RCM_WinSvc.Services
                 string SiteName = "IxroLinModule";
                 using (ServerManager IISManager = new ServerManager(@"%windir%\system32\inetsrv\config\applicationhost.config"))
                 {
-                    //now check if the Application Pool Exists already
-                    var isExistApplicationPool = IISManager.ApplicationPools.Any(t => t.Name == SiteName);
                     //now check if the Web Site Exists already
                     var site = IISManager.Sites.FirstOrDefault(s => s.Name == SiteName);
                     if (site != null)
                     {
-                        bool IsSiteExist = true;
                         if (IsGetFullAddress)
                         {
                             // ElementAt(0) throws when the site has no bindings; the catch then
@@ -40,7 +37,7 @@ namespace RCM_WinSvc.Services
                             var domain = site.Bindings.ElementAt(0).EndPoint.Address.ToString();
                             if (domain == "0.0.0.0") { domain = site.Bindings.ElementAt(0).Host; }
                             result = IISUrl + domain;
-                            var port = (site.Bindings.ElementAt(0).EndPoint.Port != 80 && site.Bindings.ElementAt(0).EndPoint.Port != 443) ? $":{site.Bindings.ElementAt(0).EndPoint.Port.ToString()}/" : $"/";
+                            var port = (site.Bindings.ElementAt(0).EndPoint.Port != 80 && site.Bindings.ElementAt(0).EndPoint.Port != 443) ? $":{site.Bindings.ElementAt(0).EndPoint.Port.ToString()}/" : "/";
                             result += port;
                         }
                         else

@@ -51,7 +51,7 @@ namespace RCM_WinSvc.Services
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Send Message Response = " + Result, Priority.normal);
                 // The returned list holds one entry, either the server response or the serialized
                 // exception.
-                responsestring.Add(Result.ToString());
+                responsestring.Add(Result);
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", Priority.unimportant);
             }
             catch (Exception ex)

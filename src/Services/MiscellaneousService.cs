@@ -54,7 +54,7 @@ namespace RCM_WinSvc.Services
                     result = _ixroLinModuleEntities.Miscs.Where(w => w.RowId == RowId).Select(s => s.SettingValue).FirstOrDefault();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -153,7 +153,7 @@ namespace RCM_WinSvc.Services
                 if (moduleList.Count() > 0)
                 {
                     string url = Utility.GetIxroLinModuleURL() + "api/action/AddServiceMonitorIdForModuleIfNull?UpdateProjectType=true";
-                    string responsestring = WebClientService.WebClientGetAPICall(url);
+                    WebClientService.WebClientGetAPICall(url);
                 }
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "Completed", Priority.unimportant);
             }
@@ -250,7 +250,7 @@ namespace RCM_WinSvc.Services
                         // Convert.ToBoolean accepts only "True" or "False" in any letter case, and
                         // a null response counts as false. Any other text, such as a quoted JSON
                         // value, throws and StartBackhaul is not called.
-                        if ((!Convert.ToBoolean(responsestring)))
+                        if (!Convert.ToBoolean(responsestring))
                         {
                             //Retart Backhaul RCM Restart
                             string url2 = SystemSettingsService.GetLocalRCMUrl() + "api/action/StartBackhaul";

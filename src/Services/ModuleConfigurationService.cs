@@ -17,7 +17,6 @@ namespace RCM_WinSvc.Services
         /// </summary>
         public static ModuleConfiguration GetModuleConfiguration(ModuleConfiguration module)
         {
-            ModuleConfiguration resultmodule = new ModuleConfiguration();
             using (IxroLinModuleEntities _ixroLinModuleEntities = new IxroLinModuleEntities())
             {
                     ModuleConfiguration data = _ixroLinModuleEntities.ModuleConfigurations.Where(w => w.ModuleName == module.ModuleName && w.ModuleGUID == module.ModuleGUID).FirstOrDefault();

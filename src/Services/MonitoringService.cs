@@ -179,7 +179,7 @@ namespace RCM_WinSvc.Services
                     // and a ping succeeded in this pass. A healthy website with DownCount 0
                     // matches neither branch and is left as is. Other project types compare the
                     // age of the last heartbeat with the offline threshold instead.
-                    if ((x.ProjectType != (long)ModuleListProjectType.Website && (DateTime.UtcNow - x.LastHeartBeat).TotalMilliseconds <= Convert.ToDouble(x.ServiceOfflineThreshold)) || (x.ProjectType == (long)ModuleListProjectType.Website && x.DownCount > 0 && updated))
+                    if ((x.ProjectType != (long)ModuleListProjectType.Website && (DateTime.UtcNow - x.LastHeartBeat).TotalMilliseconds <= x.ServiceOfflineThreshold) || (x.ProjectType == (long)ModuleListProjectType.Website && x.DownCount > 0 && updated))
                     {
                         //is back online - revert back DownCount to 0
                         bool CanSendMessage = false;
@@ -241,7 +241,7 @@ namespace RCM_WinSvc.Services
                                 };
                                 // MessageType 1 goes to the chat room payload. The same text is
                                 // sent again as a Telegram message below.
-                                string response = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
+                                WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
 
                                 TelegramMessagePayloadViewModel telegramPayload = new TelegramMessagePayloadViewModel
                                 {
@@ -253,7 +253,7 @@ namespace RCM_WinSvc.Services
                                     MessageType = 5, //to Telegram
                                     MessageObject = telegramPayload
                                 };
-                                string response2 = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
+                                WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
                             }
 
                             ServiceLogger.WriteToFile(ServiceName, MethodName, message, LogType.Info);
@@ -263,7 +263,7 @@ namespace RCM_WinSvc.Services
                             ServiceLogger.WriteToFile(ServiceName, MethodName, "Cannot Send Message", LogType.Info);
                         }
                     }
-                    else if ((x.ProjectType != (long)ModuleListProjectType.Website && (DateTime.UtcNow - x.LastHeartBeat).TotalMilliseconds > Convert.ToDouble(x.ServiceOfflineThreshold)) || (x.ProjectType == (long)ModuleListProjectType.Website && x.DownCount >= 0 && !updated))
+                    else if ((x.ProjectType != (long)ModuleListProjectType.Website && (DateTime.UtcNow - x.LastHeartBeat).TotalMilliseconds > x.ServiceOfflineThreshold) || (x.ProjectType == (long)ModuleListProjectType.Website && x.DownCount >= 0 && !updated))
                     {
                         bool CanSendMessage = false;
                         moduleUpdaterAvoidFalseAlarmList.ForEach(y =>
@@ -284,7 +284,7 @@ namespace RCM_WinSvc.Services
                                     // down only if its module's updater came back online more than
                                     // 15 minutes ago. Each matching MULastBackOnlineList row adds
                                     // one to DownCount.
-                                    if (y.DownCount == 0 && new Guid(z.ModuleGuid) == x.ModuleGUID && (DateTime.UtcNow - z.LastBackOnlineDateTime).TotalMilliseconds > Convert.ToDouble(900000))
+                                    if (y.DownCount == 0 && new Guid(z.ModuleGuid) == x.ModuleGUID && (DateTime.UtcNow - z.LastBackOnlineDateTime).TotalMilliseconds > 900000)
                                     {
                                         x.DownCount++;
                                         CanSendMessage = true;
@@ -331,7 +331,7 @@ namespace RCM_WinSvc.Services
                                 MessageType = 1,
                                 MessageObject = rocketChatPayload
                             };
-                            string response = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
+                            WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
 
                             TelegramMessagePayloadViewModel telegramPayload = new TelegramMessagePayloadViewModel
                             {
@@ -343,7 +343,7 @@ namespace RCM_WinSvc.Services
                                 MessageType = 5, //to Telegram
                                 MessageObject = telegramPayload
                             };
-                            string response2 = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
+                            WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
 
                             ServiceLogger.WriteToFile(ServiceName, MethodName, message, LogType.Info);
                         }
@@ -436,7 +436,7 @@ namespace RCM_WinSvc.Services
                             MessageType = 1,
                             MessageObject = rocketChatPayload
                         };
-                        string response = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
+                        WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
 
                         TelegramMessagePayloadViewModel telegramPayload = new TelegramMessagePayloadViewModel
                         {
@@ -448,7 +448,7 @@ namespace RCM_WinSvc.Services
                             MessageType = 5, //to Telegram
                             MessageObject = telegramPayload
                         };
-                        string response2 = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
+                        WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
                     }
 
                     // Any successful check clears the run of failures, whether or not a message
@@ -476,7 +476,7 @@ namespace RCM_WinSvc.Services
                             MessageType = 1,
                             MessageObject = rocketChatPayload
                         };
-                        string response = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
+                        WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", sendMessageRequest.Serialize());
 
                         TelegramMessagePayloadViewModel telegramPayload = new TelegramMessagePayloadViewModel
                         {
@@ -488,7 +488,7 @@ namespace RCM_WinSvc.Services
                             MessageType = 5, //to Telegram
                             MessageObject = telegramPayload
                         };
-                        string response2 = WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
+                        WebClientService.WebClientPostAPICall(DataManagerUrl + "/Message/sendMessage", Utility.Serialize(sendMessageRequest));
                     }
                 }
 
@@ -897,7 +897,7 @@ namespace RCM_WinSvc.Services
                     // the exception falls through to the array attempt.
                     JObject statusObject = JObject.Parse(statusPayload);
 
-                    JToken status = (JToken) statusObject.SelectToken(JsonPathSyntax);
+                    JToken status = statusObject.SelectToken(JsonPathSyntax);
 
                     // A path matching nothing compares "" with the expected value, so it fails
                     // unless the expected value is empty. An empty expected value was already
@@ -906,7 +906,7 @@ namespace RCM_WinSvc.Services
 
                     return result;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
 
@@ -916,17 +916,17 @@ namespace RCM_WinSvc.Services
                     // nothing, which ends as false.
                     JArray statusArray = JArray.Parse(statusPayload);
 
-                    String status = statusArray.SelectTokens(JsonPathSyntax).First().ToString();
+                    string status = statusArray.SelectTokens(JsonPathSyntax).First().ToString();
 
-                    result = (string)(status ?? "") == expectedResponse;
+                    result = (status ?? "") == expectedResponse;
 
                     return result;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 

@@ -1,6 +1,6 @@
 // Stand-in for IIS's Microsoft.Web.Administration, which is not served and needs Windows.
-// It reads the sites and application pools from the applicationhost.config file at the given
-// path; nothing is written back.
+// It reads the sites from the applicationhost.config file at the given path; nothing is written
+// back.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,15 +12,12 @@ namespace Microsoft.Web.Administration
 {
     public class ServerManager : IDisposable
     {
-        public List<ApplicationPool> ApplicationPools { get; }
         public List<Site> Sites { get; }
 
         public ServerManager(string applicationHostConfigurationPath)
         {
             string path = Environment.ExpandEnvironmentVariables(applicationHostConfigurationPath).Replace('\\', Path.DirectorySeparatorChar);
             XDocument config = XDocument.Load(path);
-            ApplicationPools = config.Descendants("applicationPools").Elements("add")
-                .Select(e => new ApplicationPool { Name = (string)e.Attribute("name") }).ToList();
             Sites = config.Descendants("sites").Elements("site")
                 .Select(e => new Site
                 {
@@ -30,11 +27,6 @@ namespace Microsoft.Web.Administration
         }
 
         public void Dispose() { }
-    }
-
-    public class ApplicationPool
-    {
-        public string Name { get; set; }
     }
 
     public class Site
