@@ -22,7 +22,7 @@ namespace RCM_WinSvc.Services
         private static string ServiceName = "MiscellaneousService";
         #region StandardMethod
         /// <summary>
-        /// Maps a MiscType value to the fixed RowId of its row in Miscs. Any type without a case
+        /// Maps a MiscEnum value to the fixed RowId of its row in Miscs. Any type without a case
         /// gets an empty string.
         /// </summary>
         public static string GetMiscGuid(int Type)

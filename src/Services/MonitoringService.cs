@@ -77,7 +77,6 @@ namespace RCM_WinSvc.Services
                 List<ModuleUpdaterLastBackOnlineVM> MULastBackOnlineList = MiscellaneousService.GetModuleUpdaterLastBackOnline();
                 ServiceLogger.WriteToFile(ServiceName, MethodName, "MULastBackOnlineList = " + Utility.ConvertModelToString(MULastBackOnlineList, false), LogType.Info);
 
-                // 1800000 ms = 30 min.
                 long DefaultServiceOfflineThreshold = 1800000; //30 mins
 
                 serviceMonitorLists.ForEach(x =>
@@ -193,7 +192,7 @@ namespace RCM_WinSvc.Services
                                 {
                                     if (z.ServiceId == y.ServiceId)
                                     {
-                                        // Records the back-online time that line 228 later
+                                        // Records the back-online time that the offline branch
                                         // compares against its 15-minute window.
                                         z.LastBackOnlineDateTime = DateTime.UtcNow;
                                     }
@@ -214,7 +213,7 @@ namespace RCM_WinSvc.Services
                         ServiceLogger.WriteToFile(ServiceName, MethodName, "CanSendMessage = " + CanSendMessage.ToString(), LogType.Info);
                         ServiceLogger.WriteToFile(ServiceName, MethodName, "IsUsingRCMHBAPI = " + x.IsUsingRCMHBAPI.ToString(), LogType.Info);
 
-                        // Non-string-OR, so both sides are evaluated. Services without the
+                        // Non-short-circuit OR, so both sides are evaluated. Services without the
                         // heartbeat API always get through; heartbeat-API services need
                         // CanSendMessage.
                         if (!x.IsUsingRCMHBAPI | CanSendMessage)
@@ -306,7 +305,7 @@ namespace RCM_WinSvc.Services
                         // service is seen online again and its count reset.
                         if ((!x.IsUsingRCMHBAPI | CanSendMessage) && x.DownCount == 1)
                         {
-                            // Each "||" becomes a line break at line 254. So "A ||B" becomes "A",
+                            // Each "||" becomes a line break below. So "A ||B" becomes "A",
                             // newline, "B", and "|| ||" makes a blank separator line.
                             string message = string.Format("{3} Server {0} ({1}) is currently offline. ||The current offline count is {2}.|| ||", x.ServiceName, ThisServerAddress, x.DownCount, ServerName);
                             // Websites have no offline threshold, so their text leaves that line
